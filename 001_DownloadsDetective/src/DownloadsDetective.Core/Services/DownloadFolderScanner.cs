@@ -19,7 +19,6 @@ public sealed class DownloadFolderScanner
 
     private static readonly string[] InstallerExtensions = [".exe", ".msi", ".msix", ".msixbundle", ".appx"];
     private static readonly string[] ArchiveExtensions = [".zip", ".7z", ".rar", ".tar", ".gz", ".tgz", ".tar.gz", ".tar.bz2", ".tar.xz"];
-    private static readonly string[] PartialExtensions = [".crdownload", ".part", ".partial", ".download"];
     private static readonly Regex VersionPattern = new(@"\bv?(\d+(?:\.\d+)+)\b", RegexOptions.IgnoreCase);
 
     private readonly HashIndexStore? _index;
@@ -281,7 +280,7 @@ public sealed class DownloadFolderScanner
             }
             var days = (int)(DateTime.UtcNow - entry.LastWriteUtc).TotalDays;
             var age = $"Last changed {days:N0} days ago";
-            if (HasExtension(entry.Name, PartialExtensions))
+            if (FileNameRules.IsPartialDownload(entry.Name))
             {
                 if (days >= settings.IncompleteDownloadDays) Add(FindingKind.IncompleteDownload, entry, $"Unfinished browser download; {age.ToLowerInvariant()} (limit {settings.IncompleteDownloadDays} days), so it will not complete.");
             }
