@@ -10,7 +10,7 @@ namespace DownloadsDetective.BrowserHost;
 internal static class Program
 {
     private const string HostName = "com.ixvotro.downloadsdetective";
-    private const string ExtensionId = "EXTENSION_ID_PLACEHOLDER";
+    private const string ExtensionId = "afibcehgbidaljbpjfabnmjhehjhmmih";
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
@@ -259,7 +259,7 @@ internal static class Program
             if (!File.Exists(resultPath)) return (false, canonical);
             using var document = JsonDocument.Parse(File.ReadAllText(resultPath));
             var accepted = document.RootElement.TryGetProperty("accepted", out var acceptedValue) && acceptedValue.GetBoolean();
-            var name = document.RootElement.TryGetProperty("targetFileName", out var nameValue) ? nameValue.GetString() ?? canonical : canonical;
+            var name = document.RootElement.TryGetProperty("fileName", out var nameValue) ? nameValue.GetString() ?? canonical : canonical;
             File.Delete(resultPath);
             return (accepted, name);
         }
