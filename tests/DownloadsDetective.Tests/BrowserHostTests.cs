@@ -62,6 +62,18 @@ public sealed class BrowserHostTests
     }
 
     [Fact]
+    public void SelfTestPasses()
+    {
+        using var host = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "DownloadsDetective.BrowserHost.dll"), "--self-test"])
+        {
+            RedirectStandardOutput = true
+        })!;
+        Assert.Equal("PASS|1.0.0|BrowserHost", host.StandardOutput.ReadToEnd().Trim());
+        Assert.True(host.WaitForExit(60_000));
+        Assert.Equal(0, host.ExitCode);
+    }
+
+    [Fact]
     public void HelloWritesTheHeartbeat()
     {
         var reply = Send(new { type = "hello", browser = "Chrome", extensionVersion = "1.0.0" });

@@ -86,6 +86,36 @@ public sealed class FileActionTests
     }
 
     [Fact]
+    public async Task CleanupKeepsOneCopyAndRecyclesOnlyVerifiedDuplicates()
+    {
+        var keep = Write("x.png", "pixels");
+        var copy = Write("x - Copy.png", "pixels");
+        var changed = Write("x (1).png", "pixelz");
+        var finding = new DownloadFinding { Kind = FindingKind.ExactDuplicate, Name = "x.png", FullPath = keep, Reason = "", RelatedPaths = [keep, copy, changed] };
+
+        var results = await _service.RecycleDuplicateCopiesAsync(finding, keep);
+
+        Assert.Equal([FileActionStatus.Succeeded, FileActionStatus.Skipped], results.Select(x => x.Status));
+        Assert.True(File.Exists(keep) && File.Exists(changed) && !File.Exists(copy));
+        Assert.Equal("x - Copy.png", Path.GetFileName(Directory.GetFiles(Path.Combine(_root, ".SimulatedRecycleBin")).Single()));
+    }
+
+    [Fact]
+    public void IgnoredFindingsStayIgnoredUntilRemoved()
+    {
+        var path = Write("old.txt", "old");
+        var finding = new DownloadFinding { Kind = FindingKind.OldFile, Name = "old.txt", FullPath = path, Reason = "" };
+        var storePath = Path.Combine(_root, "ignored.json");
+        new FindingIgnoreStore(storePath).Add(finding);
+
+        var store = new FindingIgnoreStore(storePath);
+        Assert.True(store.IsIgnored(finding));
+        Assert.False(store.IsIgnored(new DownloadFinding { Kind = FindingKind.LargeFile, Name = "old.txt", FullPath = path, Reason = "" }));
+        store.Remove(Assert.Single(store.Entries).Key);
+        Assert.False(new FindingIgnoreStore(storePath).IsIgnored(finding));
+    }
+
+    [Fact]
     public async Task FolderVerificationIgnoresDesktopIniAndEmptyFolders()
     {
         Write("A/sub/x.bin", "same");

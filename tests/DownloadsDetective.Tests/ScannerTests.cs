@@ -104,6 +104,11 @@ public sealed class ScannerRuleTests
         var third = await new DownloadFolderScanner(new HashIndexStore(index.IndexPath)).ScanAsync(_root, new ScanSettings(), false, progress, null, CancellationToken.None);
         Assert.Equal(1, hits);
         Assert.Equal(0, third.DuplicateFileGroupCount);
+
+        index.Clear();
+        Assert.Equal(0, index.GetIndexFileSize());
+        await new DownloadFolderScanner(new HashIndexStore(index.IndexPath)).ScanAsync(_root, new ScanSettings(), false, progress, null, CancellationToken.None);
+        Assert.Equal(0, hits);
     }
 
     [Fact]

@@ -15,6 +15,7 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(DataHome, recursive: true); } catch (IOException) { } };
     }
 
     public static string NewFolder(string? name = null) =>
