@@ -35,8 +35,7 @@ public static class HotkeyHelper
             else if ((key = NormalizeKey(part)) == "") return false;
         }
         if (key is null) return false;
-        var isCharacter = key.Length == 1;
-        if (isCharacter && !(ctrl || alt || shift || win)) return false;
+        if (key.Length == 1 && !(ctrl || alt || shift || win)) return false;
         hotkey = new Hotkey(ctrl, alt, shift, win, key);
         return true;
     }
