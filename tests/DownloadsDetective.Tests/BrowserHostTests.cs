@@ -140,7 +140,7 @@ public sealed class BrowserHostTests
     }
 
     [Fact]
-    public void AskModePromptsThroughTheAppAndRemembersTheAcceptedName()
+    public void AskModePromptsThroughTheAppOnAClashAndRemembersTheAcceptedName()
     {
         Settings(NamingAssistantMode.Ask);
 
@@ -150,6 +150,9 @@ public sealed class BrowserHostTests
         Assert.Equal("Chosen.pdf", (string)reply["filename"]!);
         var rules = JsonNode.Parse(File.ReadAllText(Path.Combine(AppFolder, "browser-domain-rules.json")))!;
         Assert.Equal("Chosen.pdf", (string)rules["example.com|report.pdf"]!);
+
+        var noClash = Send(Determine("Invoice (1).pdf"), ("DOWNLOADS_DETECTIVE_APP_EXE", FakeAppPath()), ("FAKE_PROMPT_NAME", "Chosen.pdf"));
+        Assert.Equal("Invoice.pdf", (string)noClash["filename"]!);
     }
 
     [Fact]

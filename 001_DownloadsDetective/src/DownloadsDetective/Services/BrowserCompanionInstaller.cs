@@ -42,6 +42,9 @@ public sealed class BrowserCompanionInstaller
         var output = RunHost("--register");
         if (!output.StartsWith("PASS|registered", StringComparison.Ordinal))
             throw new InvalidOperationException("The Browser Companion host did not confirm its registration: " + output);
+        // The installed host looks for the app through this variable first (FindDesktopExe).
+        Environment.SetEnvironmentVariable("DOWNLOADS_DETECTIVE_APP_EXE",
+            Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "DownloadsDetective.exe"), EnvironmentVariableTarget.User);
     }
 
     public (bool Chrome, bool Edge) GetRegistrationStatus() => (IsRegistered(HostKeys[0]), IsRegistered(HostKeys[1]));

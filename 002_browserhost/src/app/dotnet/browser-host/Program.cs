@@ -136,7 +136,8 @@ internal static class Program
         if (settings.NamingAssistantMode == 0)
         {
             var rules = LoadBrowserRules();
-            if (!rules.TryGetValue(BuildRuleKey(domain, canonical), out target) || !IsValidFileName(target))
+            if ((!rules.TryGetValue(BuildRuleKey(domain, canonical), out target) || !IsValidFileName(target))
+                && File.Exists(Path.Combine(root, canonical)))
             {
                 var prompt = PromptForTarget(domain, canonical);
                 if (!prompt.Accepted) return new { ok = false, error = "User kept browser default." };
