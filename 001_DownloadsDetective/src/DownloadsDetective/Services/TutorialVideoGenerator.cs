@@ -16,7 +16,7 @@ public sealed class TutorialVideoGenerator
 {
     private const int Width = 1920;
     private const int Height = 1080;
-    private const int Fps = 24;
+    private const int Fps = 25;
 
     public string OutputFolder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.MyVideos),
