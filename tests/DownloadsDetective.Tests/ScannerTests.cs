@@ -85,6 +85,25 @@ public sealed class ScannerRuleTests
     }
 
     [Fact]
+    public async Task AContainedFolderWinsOverANearDuplicate()
+    {
+        for (var i = 0; i < 10; i++)
+        {
+            Write($"Album/p{i}.jpg", "photo " + i);
+            Write($"Album full/p{i}.jpg", "photo " + i);
+            Write($"Album edit/p{i}.jpg", i == 9 ? "edited" : "photo " + i);
+        }
+        Write("Album full/p10.jpg", "extra 10");
+        Write("Album full/p11.jpg", "extra 11");
+
+        var result = await new DownloadFolderScanner(null).ScanAsync(_root, new ScanSettings(), false, null, null, CancellationToken.None);
+
+        var contained = Assert.Single(result.Findings, x => x.Kind == FindingKind.ContainedFolder);
+        Assert.Equal(["Album", "Album full"], contained.Members.Select(Path.GetFileName));
+        Assert.DoesNotContain(result.Findings, x => x.Kind == FindingKind.NearDuplicateFolder);
+    }
+
+    [Fact]
     public async Task ASecondScanWithTheIndexCountsCacheHits()
     {
         Write("a.bin", "same bytes");

@@ -146,7 +146,9 @@ public sealed class DownloadFolderScanner
                     : identical == Math.Min(p.A.Files.Count, p.B.Files.Count) ? FindingKind.ContainedFolder
                     : identical >= NearDuplicateThreshold * union ? FindingKind.NearDuplicateFolder : (FindingKind?)null;
                 return (p.A, p.B, identical, union, kind);
-            }).Where(x => x.kind is not null).OrderBy(x => x.kind).ThenByDescending(x => x.identical).ToList();
+            }).Where(x => x.kind is not null)
+                .OrderBy(x => x.kind switch { FindingKind.ExactDuplicateFolder => 0, FindingKind.ContainedFolder => 1, _ => 2 })
+                .ThenByDescending(x => x.identical).ToList();
             foreach (var (a, b, identical, union, kind) in judged)
             {
                 if (_claimed.Contains(a.Path) || _claimed.Contains(b.Path)) continue;
