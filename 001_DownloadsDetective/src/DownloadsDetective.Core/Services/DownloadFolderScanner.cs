@@ -231,8 +231,8 @@ public sealed class DownloadFolderScanner
                 {
                     token.ThrowIfCancellationRequested();
                     var rel = entry.FullName.Replace('\\', '/');
-                    Report("Verifying archive", zipPath + "|" + rel, ++_processed);
-                    if (!folder.Files.TryGetValue(rel, out var path) || new FileInfo(path).Length != entry.Length) { mismatches++; continue; }
+                    Report("Verifying archive", zipPath + "|" + rel, _processed);
+                    if (!folder.Files.TryGetValue(rel, out var path) || new FileInfo(path).Length != entry.Length) { mismatches++; _processed++; continue; }
                     using var stream = entry.Open();
                     if (Convert.ToHexString(SHA256.HashData(stream)) != Hash(path, "Verifying archive")) mismatches++;
                 }

@@ -37,7 +37,7 @@ public sealed class MjpegAviWriter : IDisposable
         if (_audioEnabled && _sampleRate % _fps != 0)
             throw new ArgumentException("Audio sample rate must divide evenly by the video frame rate for deterministic tutorial interleaving.", nameof(fps));
         _audioSamplesPerVideoFrame = _audioEnabled ? _sampleRate / _fps : 0;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         _stream = File.Create(path);
         _writer = new BinaryWriter(_stream, Encoding.ASCII, leaveOpen: true);
 
@@ -190,28 +190,33 @@ public sealed class MjpegAviWriter : IDisposable
     {
         if (_closed) return;
         _closed = true;
-        EndList(_moviListSizePosition);
-
-        FourCC("idx1");
-        _writer.Write(_index.Count * 16);
-        foreach (var entry in _index)
+        try
         {
-            FourCC(entry.ChunkId);
-            _writer.Write(entry.Flags);
-            _writer.Write((int)(entry.Offset - (_moviDataStart - 4)));
-            _writer.Write(entry.Size);
-        }
+            EndList(_moviListSizePosition);
 
-        var fileEnd = _stream.Position;
-        PatchInt32(_avihFramesPosition, _videoFrames);
-        PatchInt32(_videoStrhLengthPosition, _videoFrames);
-        if (_audioEnabled)
-            PatchInt32(_audioStrhLengthPosition, checked((int)_audioSampleFrames));
-        PatchInt32(_riffSizePosition, checked((int)(fileEnd - 8)));
-        _stream.Position = fileEnd;
-        _writer.Flush();
-        _writer.Dispose();
-        _stream.Dispose();
+            FourCC("idx1");
+            _writer.Write(_index.Count * 16);
+            foreach (var entry in _index)
+            {
+                FourCC(entry.ChunkId);
+                _writer.Write(entry.Flags);
+                _writer.Write((int)(entry.Offset - (_moviDataStart - 4)));
+                _writer.Write(entry.Size);
+            }
+
+            var fileEnd = _stream.Position;
+            PatchInt32(_avihFramesPosition, _videoFrames);
+            PatchInt32(_videoStrhLengthPosition, _videoFrames);
+            if (_audioEnabled)
+                PatchInt32(_audioStrhLengthPosition, checked((int)_audioSampleFrames));
+            PatchInt32(_riffSizePosition, checked((int)(fileEnd - 8)));
+            _stream.Position = fileEnd;
+            _writer.Flush();
+        }
+        finally
+        {
+            using (_stream) _writer.Dispose();
+        }
     }
 
     private long BeginList(string type)

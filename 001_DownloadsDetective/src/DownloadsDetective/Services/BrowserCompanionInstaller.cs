@@ -70,7 +70,7 @@ public sealed class BrowserCompanionInstaller
             var path = Path.Combine(AppDataPaths.AppFolder, "browser-companion-status.json");
             if (File.Exists(path)) status = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path));
         }
-        catch (JsonException) { }
+        catch (Exception ex) when (ex is JsonException or IOException) { }
         BrowserConnectionInfo Read(string key) =>
             status is not null && status.TryGetValue(key, out var heartbeat)
                 ? new BrowserConnectionInfo(true,
