@@ -6,9 +6,9 @@ setlocal
 cd /d "%~dp0"
 set "OUT=%~dp0release"
 if exist "%OUT%" rmdir /s /q "%OUT%"
-dotnet publish 001_DownloadsDetective\src\DownloadsDetective\DownloadsDetective.csproj -c Release -r win-x64 --self-contained true -o "%OUT%" || goto :fail
-dotnet publish 002_browserhost\src\app\dotnet\browser-host\DownloadsDetective.BrowserHost.csproj -c Release -r win-x64 --self-contained true -p:PublishSingleFile=true -o "%OUT%\BrowserHost" || goto :fail
-xcopy /e /i /y 002_browserhost\src\app\extension "%OUT%\BrowserExtension" >nul || goto :fail
+dotnet publish src\DownloadsDetective\DownloadsDetective.csproj -c Release -r win-x64 --self-contained true -o "%OUT%" || goto :fail
+dotnet publish src\DownloadsDetective.BrowserHost\DownloadsDetective.BrowserHost.csproj -c Release -r win-x64 --self-contained true -p:PublishSingleFile=true -o "%OUT%\BrowserHost" || goto :fail
+xcopy /e /i /y src\BrowserExtension "%OUT%\BrowserExtension" >nul || goto :fail
 "%OUT%\BrowserHost\DownloadsDetective.BrowserHost.exe" --self-test || goto :fail
 echo Release ready: %OUT%
 exit /b 0
