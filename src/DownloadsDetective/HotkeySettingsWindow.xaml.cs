@@ -31,7 +31,7 @@ public partial class HotkeySettingsWindow : Window
     }
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        var choices = new[] {
+        var choices = new (string Action, string Value, string Fallback)[] {
             ("Toggle scan mode", ScanModeHotkeyTextBox.Text.Trim(), "Shift+S"),
             ("Go to Downloads", DownloadsHotkeyTextBox.Text.Trim(), "Ctrl+D"),
             ("Previous filter tab", PreviousTabHotkeyTextBox.Text.Trim(), "Ctrl+PageUp"),
@@ -39,20 +39,20 @@ public partial class HotkeySettingsWindow : Window
         };
         foreach (var choice in choices)
         {
-            if (!HotkeyHelper.TryParse(choice.Item2, out _)) { ShowInvalid(choice.Item1, choice.Item2); return; }
-            if (HotkeyHelper.IsReserved(choice.Item2, out var reservedFor)) { ShowReserved(choice.Item2, reservedFor); return; }
+            if (!HotkeyHelper.TryParse(choice.Value, out _)) { ShowInvalid(choice.Action, choice.Value); return; }
+            if (HotkeyHelper.IsReserved(choice.Value, out var reservedFor)) { ShowReserved(choice.Value, reservedFor); return; }
         }
         for (int i = 0; i < choices.Length; i++)
             for (int j = i + 1; j < choices.Length; j++)
-                if (HotkeyHelper.SameGesture(choices[i].Item2, choices[j].Item2))
+                if (HotkeyHelper.SameGesture(choices[i].Value, choices[j].Value))
                 {
-                    MessageBox.Show(this, $"{choices[i].Item1} and {choices[j].Item1} cannot use the same hotkey.", "Hotkey conflict", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBox.Show(this, $"{choices[i].Action} and {choices[j].Action} cannot use the same hotkey.", "Hotkey conflict", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-        ScanModeHotkey = HotkeyHelper.NormalizeOrDefault(choices[0].Item2, choices[0].Item3);
-        DownloadsFolderHotkey = HotkeyHelper.NormalizeOrDefault(choices[1].Item2, choices[1].Item3);
-        PreviousTabHotkey = HotkeyHelper.NormalizeOrDefault(choices[2].Item2, choices[2].Item3);
-        NextTabHotkey = HotkeyHelper.NormalizeOrDefault(choices[3].Item2, choices[3].Item3);
+        ScanModeHotkey = HotkeyHelper.NormalizeOrDefault(choices[0].Value, choices[0].Fallback);
+        DownloadsFolderHotkey = HotkeyHelper.NormalizeOrDefault(choices[1].Value, choices[1].Fallback);
+        PreviousTabHotkey = HotkeyHelper.NormalizeOrDefault(choices[2].Value, choices[2].Fallback);
+        NextTabHotkey = HotkeyHelper.NormalizeOrDefault(choices[3].Value, choices[3].Fallback);
         DialogResult = true;
     }
 

@@ -104,11 +104,11 @@ public sealed class DemoScenarioService
         var sessionRoot = Path.Combine(root, "Session_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(sessionRoot);
 
-        var nearDuplicateA = Path.Combine(sessionRoot, "Castle Screenshot.png");
-        var nearDuplicateB = Path.Combine(sessionRoot, "Castle Screenshot - Copy.png");
+        var exactDuplicateA = Path.Combine(sessionRoot, "Castle Screenshot.png");
+        var exactDuplicateB = Path.Combine(sessionRoot, "Castle Screenshot - Copy.png");
         var sameBytes = CreateDeterministicBytes(64 * 1024, 17);
-        File.WriteAllBytes(nearDuplicateA, sameBytes);
-        File.WriteAllBytes(nearDuplicateB, sameBytes);
+        File.WriteAllBytes(exactDuplicateA, sameBytes);
+        File.WriteAllBytes(exactDuplicateB, sameBytes);
 
         var canonicalReport = Path.Combine(sessionRoot, "Monthly Report.pdf");
         File.WriteAllText(canonicalReport, "ORIGINAL MONTHLY REPORT\nThis is the existing clean-name file used by the Naming Assistant tutorial.");
@@ -174,8 +174,8 @@ public sealed class DemoScenarioService
             MoveDestinationPath = moveDestination,
             MoveSourcePath = moveSource,
             NamingCanonicalPath = canonicalReport,
-            ExactDuplicateA = nearDuplicateA,
-            ExactDuplicateB = nearDuplicateB,
+            ExactDuplicateA = exactDuplicateA,
+            ExactDuplicateB = exactDuplicateB,
             DuplicateFolderA = folderA,
             DuplicateFolderB = folderB
         };

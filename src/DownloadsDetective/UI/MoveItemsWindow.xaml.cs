@@ -54,8 +54,8 @@ public partial class MoveItemsWindow : System.Windows.Window
     {
         if (!UiAutomationContext.Enabled) return;
 
-        bool collapsedCheckWorks = false;
-        bool collapsedRangeWorks = false;
+        bool singleClickWorks = false;
+        bool multiSelectWorks = false;
         if (_rows.Count > 0)
         {
             foreach (var row in _rows)
@@ -63,7 +63,7 @@ public partial class MoveItemsWindow : System.Windows.Window
             ItemsGrid.SelectedItems.Clear();
             ItemsGrid.SelectedItems.Add(_rows[0]);
             ToggleCheckState(_rows[0]);
-            collapsedCheckWorks = _rows[0].IsSelected;
+            singleClickWorks = _rows[0].IsSelected;
 
             if (_rows.Count > 1)
             {
@@ -73,14 +73,14 @@ public partial class MoveItemsWindow : System.Windows.Window
                 ItemsGrid.SelectedItems.Add(_rows[0]);
                 ItemsGrid.SelectedItems.Add(_rows[1]);
                 ToggleCheckState(_rows[0]);
-                collapsedRangeWorks = _rows[0].IsSelected && _rows[1].IsSelected;
+                multiSelectWorks = _rows[0].IsSelected && _rows[1].IsSelected;
             }
             else
             {
-                collapsedRangeWorks = true;
+                multiSelectWorks = true;
             }
         }
-        UiAutomationContext.RecordMoveCheckboxQa(collapsedCheckWorks, collapsedRangeWorks);
+        UiAutomationContext.RecordMoveCheckboxQa(singleClickWorks, multiSelectWorks);
 
         // Leave only the first row checked and selected for the final move.
         foreach (var row in _rows)
