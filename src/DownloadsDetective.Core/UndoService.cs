@@ -8,7 +8,7 @@ public sealed class UndoService
     private readonly IShellChangeNotifier _shell;
     public UndoService(ActivityHistoryStore? history = null, IShellChangeNotifier? shell = null)
     {
-        _history = history ?? new(null);
+        _history = history ?? new();
         _shell = shell ?? new WindowsShellChangeNotifier();
     }
 

@@ -82,8 +82,8 @@ namespace DownloadsDetective
             {
                 ShowInTaskbar = false,
                 WindowStartupLocation = WindowStartupLocation.Manual,
-                Left = -32000d,
-                Top = -32000d
+                Left = -32000,
+                Top = -32000
             };
             MainWindow = window;
             window.Show();
@@ -106,7 +106,7 @@ namespace DownloadsDetective
                         null,
                         CancellationToken.None);
 
-                    if (result.TotalFiles < 2L)
+                    if (result.TotalFiles < 2)
                     {
                         throw new InvalidOperationException("Published smoke scan did not inventory the fixture files.");
                     }
@@ -143,8 +143,8 @@ namespace DownloadsDetective
             {
                 ShowInTaskbar = false,
                 WindowStartupLocation = WindowStartupLocation.Manual,
-                Left = -30000d,
-                Top = -30000d
+                Left = -30000,
+                Top = -30000
             };
             MainWindow = window;
             window.Show();
@@ -252,7 +252,7 @@ namespace DownloadsDetective
                     policy = answer == MessageBoxResult.Yes ? MoveCollisionPolicy.Replace : MoveCollisionPolicy.KeepBoth;
                 }
 
-                var result = new SafeFileActionService(null, null, null, null)
+                var result = new SafeFileActionService()
                     .MoveAsync(source, destinationFolder, root, policy, CancellationToken.None)
                     .GetAwaiter()
                     .GetResult();

@@ -23,7 +23,7 @@ namespace DownloadsDetective
             BrowserEnabledCheckBox.IsChecked = settings.BrowserCompanionEnabled;
             BackgroundCheckBox.IsChecked = settings.BackgroundModeEnabled;
             StartupCheckBox.IsChecked = settings.StartWithWindows;
-            RulesText.Text = $"Remembered website-aware filename rules: {new BrowserRuleStore(null).Count:N0}. Each website keeps its own rules.";
+            RulesText.Text = $"Remembered website-aware filename rules: {new BrowserRuleStore().Count:N0}. Each website keeps its own rules.";
             ApprovalHeadlineText.Text = "One browser approval is still required";
             ApprovalExplanationText.Text = "Downloads Detective installs the native host automatically, but browsers cannot silently approve an unpacked extension. Approve it once in Chrome or Edge; use the steps below if needed.";
             ChromeApprovalStepsText.Text = BrowserSetupGuidance.GetApprovalSteps(BrowserKind.Chrome);

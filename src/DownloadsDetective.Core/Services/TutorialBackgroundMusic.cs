@@ -54,9 +54,8 @@ public static class TutorialBackgroundMusic
             }
 
             // Gentle advancing pulse: one soft note per beat, clearly original but restrained.
-            double beat = BeatSeconds;
-            int step = (int)Math.Floor(t / beat);
-            double local = t - step * beat;
+            int step = (int)Math.Floor(t / BeatSeconds);
+            double local = t - step * BeatSeconds;
             double pulse = chord[step % chord.Length] * 2.0;
             double pulseEnv = Math.Exp(-local * 7.5);
             double pulseSample = Math.Sin(2 * Math.PI * pulse * t) * pulseEnv * 0.055;
