@@ -24,8 +24,8 @@ namespace DownloadsDetective
             BackgroundCheckBox.IsChecked = settings.BackgroundModeEnabled;
             StartupCheckBox.IsChecked = settings.StartWithWindows;
             RulesText.Text = $"Remembered website-aware filename rules: {new BrowserRuleStore().Count:N0}. Each website keeps its own rules.";
-            ApprovalHeadlineText.Text = "One browser approval is still required";
-            ApprovalExplanationText.Text = "Downloads Detective installs the native host automatically, but browsers cannot silently approve an unpacked extension. Approve it once in Chrome or Edge; use the steps below if needed.";
+            ApprovalHeadlineText.Text = BrowserSetupGuidance.ApprovalHeadline;
+            ApprovalExplanationText.Text = BrowserSetupGuidance.ApprovalExplanation;
             ChromeApprovalStepsText.Text = BrowserSetupGuidance.GetApprovalSteps(BrowserKind.Chrome);
             EdgeApprovalStepsText.Text = BrowserSetupGuidance.GetApprovalSteps(BrowserKind.Edge);
             RefreshStatus();

@@ -160,8 +160,8 @@ public sealed class TutorialVideoGenerator
         var totalFrames = scenes.Sum(x => x.HoldSeconds * Fps);
         progress?.Report($"Rendering a paced {totalFrames / (double)Fps:0}-second 1080p {(fullTutorial ? "full tutorial" : "product demo")} with original background music…");
         var audio = TutorialBackgroundMusic.GenerateStereo(totalFrames, Fps);
-        var samplesPerFrame = 44100 / Fps;
-        using (var writer = new MjpegAviWriter(videoPath, Width, Height, Fps, true, 44100))
+        var samplesPerFrame = TutorialBackgroundMusic.SampleRate / Fps;
+        using (var writer = new MjpegAviWriter(videoPath, Width, Height, Fps, true, TutorialBackgroundMusic.SampleRate))
         {
             var audioOffset = 0;
             var stillIndex = 1;
