@@ -66,7 +66,7 @@ public sealed class TutorialVideoGenerator
         var scenes = new List<Scene>();
         try
         {
-            mainWindow.SetDemoPresentationPath(@"C:\Demo\Downloads");
+            mainWindow.SetDemoPresentationPath(DemoPresentation.DisplayRoot);
             await mainWindow.Dispatcher.InvokeAsync(() => mainWindow.UpdateLayout(), System.Windows.Threading.DispatcherPriority.Render);
             scenes.Add(new Scene(null, "", "Your Downloads folder gets messy fast.", "Downloads Detective finds the clutter, explains it, and lets you act without guessing.", HoldSeconds: 4, IsTitleCard: true));
 
@@ -96,7 +96,7 @@ public sealed class TutorialVideoGenerator
                 "Group findings expand into real files. One click toggles a checkbox; multi-select lets you check several rows together.", 7));
 
             progress?.Report("Capturing Naming Assistant settings…");
-            var namingWindow = new NamingAssistantSettingsWindow(true, NamingAssistantMode.Ask, @"C:\Demo\Downloads", 1)
+            var namingWindow = new NamingAssistantSettingsWindow(true, NamingAssistantMode.Ask, DemoPresentation.DisplayRoot, 1)
             { Owner = mainWindow };
             scenes.Add(new Scene(await ShowCaptureCloseAsync(namingWindow), "06  PREVENT", "Stop collecting file (1), file (2), file (3)…",
                 "Ask Once learns the filename you choose the first time. Later copies replace that remembered target automatically and safely.", 7));
